@@ -14,12 +14,11 @@ namespace Library
     public class WorkRegKey
     {
         public RegistryKey Key;
-        public WorkRegType Type;
         public WorkRegMode Mode;
 
+        // HKCU is the only type.
         public WorkRegKey(WorkRegType type, WorkRegMode mode)
         {
-            Type = type;
             Mode = mode;
         }
 
