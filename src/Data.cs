@@ -78,7 +78,7 @@ namespace Library
             {
                 return i;
             }
-            if (s.Contains('.') && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out f))
+            if (s.Contains(".") && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out f))
             {
                 return f;
             }
