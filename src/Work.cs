@@ -22,7 +22,7 @@ namespace Library
             Mode = mode;
         }
 
-        public RegistryKey Open(RegistryKey k, string name)
+        internal RegistryKey Open(RegistryKey k, string name)
         {
             return Mode == WorkRegMode.Writer ? k.CreateSubKey(name) : k.OpenSubKey(name);
         }
