@@ -260,8 +260,9 @@ namespace Library
                         File.SetLastWriteTime(x, t.Date);
                         File.SetLastAccessTime(x, t.Date);
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        throw new Exception("Data \"" + r_n + "\" not extracted", e);
                     }
                 }
                 else
@@ -480,9 +481,15 @@ namespace Library
                     if (v.Exists(RName + "|" + x + ".NETPresent"))
                     {
                         var v_a = Path.GetTempFileName();
-                        v.Extract(RName + "|" + x + ".NETPresent", v_a);
-                        w.TheShow.FileIn(v_a);
-                        File.Delete(v_a);
+                        try
+                        {
+                            v.Extract(RName + "|" + x + ".NETPresent", v_a);
+                            w.TheShow.FileIn(v_a);
+                        }
+                        finally
+                        {
+                            File.Delete(v_a);
+                        }
                     }
                     else if (File.Exists(RPath + x + ".NETPresent"))
                     {
